@@ -5,8 +5,9 @@ namespace MelviTec.Core.Ndef
         public List<NdefRecord> Records { get; set; } = new ();
 
         /// <summary>
-        /// Wraps the records in a TLV: 0x03, a one-byte length, the records, then terminator 0xFE.
-        /// Example: 10 record bytes give 0x03 0x0A followed by the records and 0xFE.
+        /// Wraps the records in a TLV: 0x03, the length, the records, then terminator 0xFE.
+        /// Example: 10 record bytes give 0x03 0x0A followed by the records and 0xFE; from 255 bytes
+        /// on the length takes three bytes, 0xFF and the length big-endian.
         /// </summary>
         public byte[] ToByteArray()
         {
@@ -22,9 +23,10 @@ namespace MelviTec.Core.Ndef
             var bytes = Records
                         .SelectMany(r => r.ToBytes())
                         .ToArray();
-            // The length is cast to one byte, so record bytes longer than 255 are written with a
-            // truncated length.
-            return [0x03, (byte)bytes.Length, .. bytes, 0xFE];
+            byte[] length = bytes.Length < 0xFF
+                ? [(byte)bytes.Length]
+                : [0xFF, (byte)(bytes.Length >> 8), (byte)bytes.Length];
+            return [0x03, .. length, .. bytes, 0xFE];
                 
         }
     }

@@ -1,0 +1,14 @@
+#!/usr/bin/env bash
+# Runs the given command with pcscd started on reader.conf.d/ beside this script (the vpcd virtual
+# reader), unless a pcscd is already running; the pcscd it started is stopped when the command ends.
+dir=$(cd "$(dirname "$0")" && pwd)
+pid=
+if ! pgrep -x pcscd >/dev/null; then
+    pcscd -f -c "$dir/reader.conf.d" >/tmp/pcscd.log 2>&1 &
+    pid=$!
+    sleep 1
+fi
+"$@"
+status=$?
+[ -n "$pid" ] && kill "$pid"
+exit $status
