@@ -6,7 +6,6 @@ using RelayCommand = CommunityToolkit.Mvvm.Input.RelayCommand;
 using CommunityToolkit.Mvvm.Messaging;
 using MelviTec.Core;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MelviTec.Messages.Onboarding;
 
 namespace MelviTec.PageModels;
 

@@ -3,12 +3,7 @@ using MelviTec.Services;
 using MelviTec.Models;
 using CommunityToolkit.Mvvm.Messaging;
 using MelviTec.Core;
-using MelviTec.Messages.Onboarding;
-using MelviTec.Messages.Records;
 using CommunityToolkit.Mvvm.ComponentModel;
-using MelviTec.Models.Messages;
-using NdefLibrary.Ndef;
-using static Windows.Media.Playback.MediaPlaybackCommandManager;
 using System.Collections.Concurrent;
 
 

@@ -1,6 +1,5 @@
 using MelviTec.Models;
 using MelviTec.PageModels;
-using MelviTec.Resources.Strings;
 using MelviTec.Services;
 using CommunityToolkit.Mvvm.Input;
 
