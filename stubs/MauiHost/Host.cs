@@ -63,6 +63,7 @@ public sealed class Host
             host.Window = (Window)((IApplication)application).CreateWindow(new ActivationState(context));
             host.Window.Handler = new ElementHandler(context);
             host.Shell.Navigated += (_, _) => host.ShowCurrentPage();
+            host.Shell.Navigating += (_, _) => host.Dispatcher.Dispatch(host.ShowCurrentPage);
             host.ShowCurrentPage();
             return Task.FromResult(0);
         }).Wait();
