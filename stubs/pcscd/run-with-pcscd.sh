@@ -10,5 +10,5 @@ if ! pgrep -x pcscd >/dev/null; then
 fi
 "$@"
 status=$?
-[ -n "$pid" ] && kill "$pid"
+[ -n "$pid" ] && kill "$pid" && wait "$pid"
 exit $status

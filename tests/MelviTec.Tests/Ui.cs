@@ -1,5 +1,9 @@
 using MauiHost;
+using MelviTec.Data;
+using MelviTec.Pages;
+using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls;
+using static MauiHost.Host;
 
 namespace MelviTec.Tests;
 
@@ -8,7 +12,7 @@ public static class Ui
 {
     static Ui() => Environment.SetEnvironmentVariable("XDG_DATA_HOME", Directory.CreateTempSubdirectory().FullName);
 
-    public static Host Host => Host.Start();
+    public static MauiHost.Host Host => Start();
 
     public static Task<T> Run<T>(Func<Task<T>> action) => Host.InvokeAsync(action);
 
@@ -30,5 +34,33 @@ public static class Ui
     {
         for (var i = 0; i < 200 && !condition(); i++) await Task.Delay(50);
         Assert.True(condition(), what);
+    }
+}
+
+public static class Pages
+{
+    public static List<InputView> Inputs(Page page) => Host.Views(page).OfType<InputView>().ToList();
+
+    public static Button ActionButton(Page page) => Host.Views(page).OfType<Button>().Last();
+
+    /// <summary>The record's view on the write page, found by the text it shows.</summary>
+    public static Border? Record(WritePage page, string text) =>
+        Stack(page).Children.OfType<Border>().FirstOrDefault(b => Ui.Texts(b).Contains(text));
+
+    public static VerticalStackLayout Stack(WritePage page) => page.FindByName<VerticalStackLayout>("RecordsStackLayout");
+
+    public static async Task<Page> OpenRecord(WritePage page, string text)
+    {
+        await Ui.Until(() => Record(page, text) is not null, $"the write page lists {text}");
+        var tap = (TapGestureRecognizer)Record(page, text)!.GestureRecognizers[0];
+        tap.Command.Execute(tap.CommandParameter);
+        await Ui.Until(() => Shell.Current.CurrentPage is not WritePage, $"{text} opens");
+        return Shell.Current.CurrentPage;
+    }
+
+    public static async Task ClearRecords()
+    {
+        var repository = Ui.Host.App.Services.GetRequiredService<PayloadRecordRepository>();
+        foreach (var record in await repository.ListAsync()) await repository.DeleteItemAsync(record);
     }
 }
