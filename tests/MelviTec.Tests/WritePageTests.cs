@@ -81,14 +81,12 @@ public class WritePageTests
     });
 
     [Theory]
-    [InlineData("ntag213", 150, 3, "Insufficient user memory.\nMax. memory size available: 144 bytes")]
-    [InlineData("ntag210", 5, 2, "NFC tag not supported")]
-    public Task FailedWriteShowsWhy(string model, int textLength, int notification, string message) => Ui.Run(async () =>
+    [InlineData("ntag213", 150, "Write / 160 bytes", 3, "Insufficient user memory.\nMax. memory size available: 144 bytes")]
+    [InlineData("ntag210", 5, "Write / 15 bytes", 2, "NFC tag not supported")]
+    public Task FailedWriteShowsWhy(string model, int textLength, string buttonText, int notification, string message) => Ui.Run(async () =>
     {
         var page = await Open(Reader.Name, ("Text", new string('a', textLength)));
-        var button = ActionButton(page);
-        await Ui.Until(() => button.IsEnabled, "the write button is enabled");
-        Ui.Click(button);
+        Ui.Click(await WriteButton(page, buttonText));
 
         var tag = Reader.Place(model, _dump);
         var shown = Popups(page)[notification];
