@@ -127,9 +127,11 @@ public sealed class Host
         public LayoutDirection RequestedLayoutDirection => LayoutDirection.LeftToRight;
     }
 
-    /// <summary>Preferences kept in a JSON file beside the app's database.</summary>
+    /// <summary>Preferences kept in a JSON file beside the app's database; safe on any thread.</summary>
     private sealed class JsonPreferences : IPreferences
     {
+        private static readonly Lock Gate = new();
+
         private static string FilePath => Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "MelviTec", "preferences.json");
 
         private static Dictionary<string, JsonElement> Load() => File.Exists(FilePath)
@@ -144,26 +146,32 @@ public sealed class Host
 
         private static string Key(string key, string? sharedName) => sharedName is null ? key : $"{sharedName}/{key}";
 
-        public bool ContainsKey(string key, string? sharedName = null) => Load().ContainsKey(Key(key, sharedName));
-
-        public void Remove(string key, string? sharedName = null)
+        private static void Change(Action<Dictionary<string, JsonElement>> change)
         {
-            var values = Load();
-            values.Remove(Key(key, sharedName));
-            Save(values);
+            lock (Gate)
+            {
+                var values = Load();
+                change(values);
+                Save(values);
+            }
         }
 
-        public void Clear(string? sharedName = null) => Save([]);
-
-        public void Set<T>(string key, T value, string? sharedName = null)
+        public bool ContainsKey(string key, string? sharedName = null)
         {
-            var values = Load();
-            values[Key(key, sharedName)] = JsonSerializer.SerializeToElement(value);
-            Save(values);
+            lock (Gate) return Load().ContainsKey(Key(key, sharedName));
         }
 
-        public T Get<T>(string key, T defaultValue, string? sharedName = null) =>
-            Load().TryGetValue(Key(key, sharedName), out var value) ? value.Deserialize<T>()! : defaultValue;
+        public void Remove(string key, string? sharedName = null) => Change(values => values.Remove(Key(key, sharedName)));
+
+        public void Clear(string? sharedName = null) => Change(values => values.Clear());
+
+        public void Set<T>(string key, T value, string? sharedName = null) =>
+            Change(values => values[Key(key, sharedName)] = JsonSerializer.SerializeToElement(value));
+
+        public T Get<T>(string key, T defaultValue, string? sharedName = null)
+        {
+            lock (Gate) return Load().TryGetValue(Key(key, sharedName), out var value) ? value.Deserialize<T>()! : defaultValue;
+        }
     }
 }
 
