@@ -24,7 +24,7 @@ public class RecordTests
         Ui.Click(MauiHost.Host.Views(add).OfType<Button>().Single(b => b.Text == kind));
         await Ui.Until(() => Shell.Current.CurrentPage is not AddRecordPage, $"{kind} editor opens");
         var editor = Shell.Current.CurrentPage;
-        foreach (var (input, value) in Inputs(editor).Zip(fields)) input.Text = value;
+        Fill(editor, fields);
         Ui.Click(ActionButton(editor));
 
         write = await Ui.Host.WaitForPageAsync<WritePage>();

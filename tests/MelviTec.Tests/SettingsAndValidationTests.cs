@@ -18,7 +18,7 @@ public class SettingsAndValidationTests
         await Shell.Current.GoToAsync("//write");
         await Shell.Current.GoToAsync(route);
         var editor = Shell.Current.CurrentPage;
-        foreach (var (input, value) in Inputs(editor).Zip(fields)) input.Text = value;
+        Fill(editor, fields);
 
         Assert.False(ActionButton(editor).IsEnabled);
     });

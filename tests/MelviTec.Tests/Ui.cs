@@ -14,8 +14,6 @@ public static class Ui
 
     public static MauiHost.Host Host => Start();
 
-    public static Task<T> Run<T>(Func<Task<T>> action) => Host.InvokeAsync(action);
-
     public static Task Run(Func<Task> action) => Host.InvokeAsync(action);
 
     public static async Task<T> GoTo<T>(string route) where T : Page
@@ -40,6 +38,11 @@ public static class Ui
 public static class Pages
 {
     public static List<InputView> Inputs(Page page) => Host.Views(page).OfType<InputView>().ToList();
+
+    public static void Fill(Page page, string[] values)
+    {
+        foreach (var (input, value) in Inputs(page).Zip(values)) input.Text = value;
+    }
 
     public static Button ActionButton(Page page) => Host.Views(page).OfType<Button>().Last();
 
