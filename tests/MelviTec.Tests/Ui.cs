@@ -56,7 +56,7 @@ public static class Pages
     {
         await Ui.Until(() => Record(page, text) is not null, $"the write page lists {text}");
         var tap = (TapGestureRecognizer)Record(page, text)!.GestureRecognizers[0];
-        tap.Command.Execute(tap.CommandParameter);
+        tap.Command!.Execute(tap.CommandParameter);
         await Ui.Until(() => Shell.Current.CurrentPage is not WritePage, $"{text} opens");
         return Shell.Current.CurrentPage;
     }
