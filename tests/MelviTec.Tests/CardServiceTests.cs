@@ -127,6 +127,43 @@ public class CardServiceTests
         Assert.Equal(Tuple.Create<byte, byte>(0x04, 0x13), reader.GetProductTypeAndStorage());
     }
 
+    [Fact]
+    public async Task ReaderConnectsOnItsFirstCommand()
+    {
+        using var context = ContextFactory.Instance.Establish(SCardScope.System);
+        var tag = Reader.Place("ntag215", _dump);
+        await Ui.Until(() =>
+        {
+            try { context.ConnectReader(Reader.Name, SCardShareMode.Shared, SCardProtocol.Any).Dispose(); return true; }
+            catch (InvalidOperationException) { return false; }
+        }, "the tag is on the reader");
+        var reader = new PiccReader { Context = context, Name = Reader.Name };
+
+        var productTypeAndStorage = reader.GetProductTypeAndStorage();
+        reader.Disconnect();
+        await Reader.Remove(tag);
+
+        Assert.Equal(Tuple.Create<byte, byte>(0x04, 0x11), productTypeAndStorage);
+    }
+
+    [Fact]
+    public async Task ReaderMonitorGoesOnAfterItsCallbackThrows()
+    {
+        var events = 0;
+        var monitor = new PcscMonitorReaderEvents();
+        monitor.Start([Reader.Name], (_, _) =>
+        {
+            Interlocked.Increment(ref events);
+            throw new InvalidOperationException();
+        });
+        await Ui.Until(() => events == 1, "the reader's state is reported");
+
+        var tag = Reader.Place("ntag215", _dump);
+        await Ui.Until(() => events == 2, "the tag is reported");
+        monitor.Stop();
+        await Reader.Remove(tag);
+    }
+
     /// <summary>A reader whose chip answers InCommunicateThru GET_VERSION for an NTAG216.</summary>
     private sealed class Cir215Context : ISCardContext, ICardReader
     {

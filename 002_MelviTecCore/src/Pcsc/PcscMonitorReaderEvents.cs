@@ -39,33 +39,40 @@ public sealed class PcscMonitorReaderEvents : IPcscMonitorReaderEvents
     }
 
     /// <summary>
-    /// async void: exceptions from the callback are not seen by the monitor, and events can overlap
-    /// if the callback awaits.
+    /// async void: exceptions from the callback go to OnError like the monitor's own, and events
+    /// can overlap if the callback awaits.
     /// </summary>
     private async void GetMonitorEvent(MonitorEvent ev)
     {
         // Drops events still arriving after Stop.
         if (!_isMonitoringStarted) return;
 
-        switch (ev)
+        try
         {
-            // The first event for each reader reports a card already on it, so a tag placed before
-            // monitoring started still counts as present.
-            case MonitorInitialized initialized when (initialized.State & PCSC.SCRState.Present) == PCSC.SCRState.Present:
-                await _readerStateChanged!(ev.ReaderName!, true);
-                break;
+            switch (ev)
+            {
+                // The first event for each reader reports a card already on it, so a tag placed before
+                // monitoring started still counts as present.
+                case MonitorInitialized initialized when (initialized.State & PCSC.SCRState.Present) == PCSC.SCRState.Present:
+                    await _readerStateChanged!(ev.ReaderName!, true);
+                    break;
 
-            case MonitorInitialized:
-                await _readerStateChanged!(ev.ReaderName!, false);
-                break;
+                case MonitorInitialized:
+                    await _readerStateChanged!(ev.ReaderName!, false);
+                    break;
 
-            case CardInserted:
-                await _readerStateChanged!(ev.ReaderName!, true);
-                break;
+                case CardInserted:
+                    await _readerStateChanged!(ev.ReaderName!, true);
+                    break;
 
-            case CardRemoved:
-                await _readerStateChanged!(ev.ReaderName!, false);
-                break;
+                case CardRemoved:
+                    await _readerStateChanged!(ev.ReaderName!, false);
+                    break;
+            }
+        }
+        catch (Exception exception)
+        {
+            OnError(exception);
         }
     }
 

@@ -51,12 +51,17 @@ namespace MelviTec.Core.Pcsc
 
         public Response Transmit(IsoCase isoCase, CommandHeader commandHeader, byte[]? commandData = null)
         {
-            // Transmit connects on demand without setting the send PCI, so it stays at its default
-            // unless Connect ran first.
-            _rfidReader ??= Context.ConnectReader(
-                Name,
-                SCardShareMode.Shared,
-                SCardProtocol.Any);
+            // Transmit connects on demand, and sets the PCIs for the negotiated protocol as Connect
+            // does.
+            if (_rfidReader is null)
+            {
+                _rfidReader = Context.ConnectReader(
+                    Name,
+                    SCardShareMode.Shared,
+                    SCardProtocol.Any);
+                _sendPci = SCardPCI.GetPci(_rfidReader.Protocol);
+                _receivePci = new SCardPCI();
+            }
 
             // Only case 1, short case 2 and short case 3 are sent; every other case throws
             // NotImplementedException.
