@@ -48,4 +48,19 @@ public class NdefMessageTests
         Assert.Equal(0xFE, bytes[^1]);
         Assert.Equal(0xC0, recordBytes[0] & 0xC0);
     }
+
+    [Fact]
+    public void OnlyTheFirstAndLastRecordsKeepTheirFlagsAfterAnAdd()
+    {
+        var message = new NdefMessage();
+        message.Records.Add(NdefHelper.CreateTextRecord("a", "en"));
+        message.ToByteArray();
+        message.Records.Add(NdefHelper.CreateTextRecord("b", "en"));
+
+        var bytes = message.ToByteArray();
+
+        var offset = 2;
+        var records = new[] { NdefRecord.FromBytes(bytes, ref offset), NdefRecord.FromBytes(bytes, ref offset) };
+        Assert.Equal([(true, false), (false, true)], records.Select(r => (r.Mb, r.Me)));
+    }
 }

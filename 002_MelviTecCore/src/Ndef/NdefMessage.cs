@@ -16,10 +16,13 @@ namespace MelviTec.Core.Ndef
             {
                 return [];
             }
-            // This sets the begin and end flags but never clears them on other records, so flags
-            // left from an earlier order remain.
-            Records[0].Mb = true;
-            Records[^1].Me = true;
+            // Every record's begin and end flags are set, so flags left from an earlier order are
+            // cleared.
+            for (var i = 0; i < Records.Count; i++)
+            {
+                Records[i].Mb = i == 0;
+                Records[i].Me = i == Records.Count - 1;
+            }
             var bytes = Records
                         .SelectMany(r => r.ToBytes())
                         .ToArray();
