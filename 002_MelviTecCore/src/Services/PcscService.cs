@@ -16,8 +16,8 @@ public class PcscService : IPcscService
             DeviceStateChanged = () =>
             {
                 // A new context is established on every device change to list the readers present
-                // now.
-                var context = ContextFactory.Instance.Establish(SCardScope.System);
+                // now, and released when the handler ends.
+                using var context = ContextFactory.Instance.Establish(SCardScope.System);
 
                 var readers = context.GetReaders();
 
@@ -39,7 +39,7 @@ public class PcscService : IPcscService
 
     public void StartMonitorDeviceEvents()
     {
-        var context = ContextFactory.Instance.Establish(SCardScope.System);
+        using var context = ContextFactory.Instance.Establish(SCardScope.System);
         var readers = context.GetReaders();
 
         _monitorDeviceEvents!.Start(readers);
