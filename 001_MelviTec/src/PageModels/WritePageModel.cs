@@ -281,7 +281,11 @@ public partial class WritePageModel : ObservableObject
 
             if (readers.Contains(_readerName))
             {
-                var byteLength = _ndefMessage.ToByteArray().Length;
+                int byteLength;
+                lock (_ndefMessage)
+                {
+                    byteLength = _ndefMessage.ToByteArray().Length;
+                }
                 ButtonActionName = $"Write / {byteLength} bytes";
                 // An empty message, for example when there are no records, gives zero bytes and
                 // keeps writing disabled.
@@ -363,72 +367,76 @@ public partial class WritePageModel : ObservableObject
     /// </summary>
     private async Task UpdateNdefMessage()
     {
-        // The message is cleared first so that a repeated load rebuilds it instead of appending
-        // duplicates. Record types not listed below add nothing.
-        _ndefMessage.Records.Clear();
         // The records are read again rather than taken from PayloadRecords. UpdatePayloadRecords
         // replaces their Payload with display text, and the JSON that these conversions need would
         // be lost.
         var records = await _payloadRecordRepository.ListAsync();
-        for (int i = 0; i < records.Count; i++)
+        // The message is cleared first so that a repeated load rebuilds it instead of appending
+        // duplicates. Record types not listed below add nothing. The lock keeps
+        // OnReadersCountChanged from measuring the message while it is rebuilt.
+        lock (_ndefMessage)
         {
-            var record = records[i];
-            switch (record.Type)
+            _ndefMessage.Records.Clear();
+            for (int i = 0; i < records.Count; i++)
             {
-                case "URI":
-                    {
-                        _ndefMessage.Records.Add(NdefHelper.CreateUriRecord(record.Payload));
-                        break;
-                    }
-                case "Text":
-                    {
-                        // Text records are always written with the language code "en".
-                        _ndefMessage.Records.Add(NdefHelper.CreateTextRecord(record.Payload, "en"));
-                        break;
-                    }
-                case "URI and Title":
-                    {
-                        // Malformed JSON throws JsonException out of LoadData into Refresh's
-                        // handler. A JSON null gives no record.
-                        var smartPosterUri = JsonSerializer.Deserialize<SmartPosterUri>(record.Payload);
-                        if (smartPosterUri is not null)
+                var record = records[i];
+                switch (record.Type)
+                {
+                    case "URI":
                         {
-                            _ndefMessage.Records.Add(NdefHelper.CreateSmartPosterRecord(smartPosterUri.Title, smartPosterUri.Uri));
+                            _ndefMessage.Records.Add(NdefHelper.CreateUriRecord(record.Payload));
+                            break;
                         }
-
-                        break;
-                    }
-                case "Contact":
-                    {
-                        var vCard = JsonSerializer.Deserialize<VCard>(record.Payload);
-                        if (vCard is not null)
+                    case "Text":
                         {
-                            var vCardRecord = NdefHelper.CreateVCardRecordFromFields(
-                                vCard.Name,
-                                vCard.Company,
-                                vCard.Phone,
-                                vCard.Email,
-                                vCard.Website);
-                            _ndefMessage.Records.Add(vCardRecord);
+                            // Text records are always written with the language code "en".
+                            _ndefMessage.Records.Add(NdefHelper.CreateTextRecord(record.Payload, "en"));
+                            break;
                         }
+                    case "URI and Title":
+                        {
+                            // Malformed JSON throws JsonException out of LoadData into Refresh's
+                            // handler. A JSON null gives no record.
+                            var smartPosterUri = JsonSerializer.Deserialize<SmartPosterUri>(record.Payload);
+                            if (smartPosterUri is not null)
+                            {
+                                _ndefMessage.Records.Add(NdefHelper.CreateSmartPosterRecord(smartPosterUri.Title, smartPosterUri.Uri));
+                            }
 
-                        break;
-                    }
-                case "Phone Number":
-                    {
-                        _ndefMessage.Records.Add(NdefHelper.CreatePhoneNumberRecord(record.Payload));
-                        break;
-                    }
-                case "Email":
-                    {
-                        _ndefMessage.Records.Add(NdefHelper.CreateEmailRecord(record.Payload));
-                        break;
-                    }
-                case "FaceTime":
-                    {
-                        _ndefMessage.Records.Add(NdefHelper.CreateFaceTimeRecord(record.Payload));
-                        break;
-                    }
+                            break;
+                        }
+                    case "Contact":
+                        {
+                            var vCard = JsonSerializer.Deserialize<VCard>(record.Payload);
+                            if (vCard is not null)
+                            {
+                                var vCardRecord = NdefHelper.CreateVCardRecordFromFields(
+                                    vCard.Name,
+                                    vCard.Company,
+                                    vCard.Phone,
+                                    vCard.Email,
+                                    vCard.Website);
+                                _ndefMessage.Records.Add(vCardRecord);
+                            }
+
+                            break;
+                        }
+                    case "Phone Number":
+                        {
+                            _ndefMessage.Records.Add(NdefHelper.CreatePhoneNumberRecord(record.Payload));
+                            break;
+                        }
+                    case "Email":
+                        {
+                            _ndefMessage.Records.Add(NdefHelper.CreateEmailRecord(record.Payload));
+                            break;
+                        }
+                    case "FaceTime":
+                        {
+                            _ndefMessage.Records.Add(NdefHelper.CreateFaceTimeRecord(record.Payload));
+                            break;
+                        }
+                }
             }
         }
     }
