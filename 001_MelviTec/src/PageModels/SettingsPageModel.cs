@@ -2,6 +2,7 @@ using System.Diagnostics.CodeAnalysis;
 using Microsoft.Maui.ApplicationModel;
 using Microsoft.Maui.Storage;
 using MelviTec.Core.Services;
+using MelviTec.Services;
 using CommunityToolkit.Mvvm.ComponentModel;
 using CommunityToolkit.Mvvm.Input;
 
@@ -10,6 +11,7 @@ namespace MelviTec.PageModels;
 public partial class SettingsPageModel : ObservableObject
 {
         private readonly IPcscService _pcscService;
+        private readonly ModalErrorHandler _errorHandler;
 
         [ObservableProperty]
         private List<string> _readerNames = [];
@@ -23,9 +25,10 @@ public partial class SettingsPageModel : ObservableObject
         [ObservableProperty]
         private string _appVersion = "";
 
-        public SettingsPageModel(IPcscService pcscService)
+        public SettingsPageModel(IPcscService pcscService, ModalErrorHandler errorHandler)
         {
                 _pcscService = pcscService;
+                _errorHandler = errorHandler;
                 
                 var version = AppInfo.Current.VersionString;
                 AppVersion = "Version " + version;
@@ -43,8 +46,9 @@ public partial class SettingsPageModel : ObservableObject
                         _pcscService.StopMonitorDeviceEvents();
                         _pcscService.StartMonitorDeviceEvents();
                 }
-                catch (Exception)
+                catch (Exception ex)
                 {
+                        _errorHandler.HandleError(ex);
                 }
         }
 
