@@ -28,11 +28,14 @@ public class Reader
         tag.Remove.Cancel();
         await tag.Tag;
         using var context = ContextFactory.Instance.Establish(SCardScope.System);
-        for (var tries = 0; tries < 50; tries++, await Task.Delay(100))
-        {
-            try { context.ConnectReader(Name, SCardShareMode.Shared, SCardProtocol.Any).Dispose(); }
-            catch (InvalidOperationException) { return; }
-        }
+        for (var tries = 0; tries < 50 && HasCard(context); tries++) await Task.Delay(100);
+    }
+
+    /// <summary>Whether pcscd sees a card on the reader: a connect succeeds only then.</summary>
+    public static bool HasCard(ISCardContext context)
+    {
+        try { context.ConnectReader(Name, SCardShareMode.Shared, SCardProtocol.Any).Dispose(); return true; }
+        catch (InvalidOperationException) { return false; }
     }
 }
 
@@ -132,11 +135,7 @@ public class CardServiceTests
     {
         using var context = ContextFactory.Instance.Establish(SCardScope.System);
         var tag = Reader.Place("ntag215", _dump);
-        await Ui.Until(() =>
-        {
-            try { context.ConnectReader(Reader.Name, SCardShareMode.Shared, SCardProtocol.Any).Dispose(); return true; }
-            catch (InvalidOperationException) { return false; }
-        }, "the tag is on the reader");
+        await Ui.Until(() => Reader.HasCard(context), "the tag is on the reader");
         var reader = new PiccReader { Context = context, Name = Reader.Name };
 
         var productTypeAndStorage = reader.GetProductTypeAndStorage();
