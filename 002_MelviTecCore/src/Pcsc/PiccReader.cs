@@ -32,10 +32,15 @@ namespace MelviTec.Core.Pcsc
         {
             // Connect asks for T1 only, while Transmit's implicit connect accepts any protocol;
             // the send PCI always follows whichever protocol was negotiated.
+            Connect(SCardProtocol.T1);
+        }
+
+        private void Connect(SCardProtocol protocol)
+        {
             _rfidReader = Context.ConnectReader(
                 Name,
                 SCardShareMode.Shared,
-                SCardProtocol.T1);
+                protocol);
             _sendPci = SCardPCI.GetPci(_rfidReader.Protocol);
             _receivePci = new SCardPCI();
         }
@@ -51,16 +56,10 @@ namespace MelviTec.Core.Pcsc
 
         public Response Transmit(IsoCase isoCase, CommandHeader commandHeader, byte[]? commandData = null)
         {
-            // Transmit connects on demand, and sets the PCIs for the negotiated protocol as Connect
-            // does.
+            // Transmit connects on demand, as Connect does but with any protocol.
             if (_rfidReader is null)
             {
-                _rfidReader = Context.ConnectReader(
-                    Name,
-                    SCardShareMode.Shared,
-                    SCardProtocol.Any);
-                _sendPci = SCardPCI.GetPci(_rfidReader.Protocol);
-                _receivePci = new SCardPCI();
+                Connect(SCardProtocol.Any);
             }
 
             // Only case 1, short case 2 and short case 3 are sent; every other case throws
