@@ -27,7 +27,7 @@ public partial class EmailPageModel : ObservableObject, IQueryAttributable
     [ObservableProperty]
     private string _action = "Add";
     [ObservableProperty]
-    private string _email1 = string.Empty;
+    private string _email = string.Empty;
 
     public EmailPageModel(PayloadRecordRepository repository, ModalErrorHandler errorHandler)
     {
@@ -62,7 +62,7 @@ public partial class EmailPageModel : ObservableObject, IQueryAttributable
                 return;
             }
 
-            Email1 = _payloadRecord.Payload;
+            Email = _payloadRecord.Payload;
         }
         catch (Exception ex)
         {
@@ -84,7 +84,7 @@ public partial class EmailPageModel : ObservableObject, IQueryAttributable
             ID = _payloadRecord?.ID ?? 0,
             Type = "Email",
             Icon = "\uF509",
-            Payload = Email1
+            Payload = Email
         };
         await _payloadRecordRepository.SaveItemAsync(payloadRecord);
         await Shell.Current.GoToAsync("//write");
@@ -106,7 +106,7 @@ public partial class EmailPageModel : ObservableObject, IQueryAttributable
         await AppShell.DisplayToastAsync("Record deleted");
     }
 
-    partial void OnEmail1Changed(string value)
+    partial void OnEmailChanged(string value)
     {
         // Blank input is rejected here, before MailAddress can throw on it.
         if (string.IsNullOrWhiteSpace(value))

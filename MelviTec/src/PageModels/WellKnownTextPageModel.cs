@@ -12,7 +12,7 @@ namespace MelviTec.PageModels;
 
 public partial class WellKnownTextPageModel : ObservableObject, IQueryAttributable
 {
-    private PayloadRecord? _paloadRecord;
+    private PayloadRecord? _payloadRecord;
     private readonly PayloadRecordRepository _payloadRecordRepository;
     private readonly ModalErrorHandler _errorHandler;
     
@@ -61,17 +61,17 @@ public partial class WellKnownTextPageModel : ObservableObject, IQueryAttributab
         {
             IsBusy = true;
             
-            _paloadRecord = await _payloadRecordRepository.GetAsync(id);
+            _payloadRecord = await _payloadRecordRepository.GetAsync(id);
         
             // When no stored record comes back, the error is shown and Text keeps its current
             // value.
-            if (_paloadRecord.IsNullOrNew())
+            if (_payloadRecord.IsNullOrNew())
             {
                 _errorHandler.HandleError(new Exception($"Payload record with id {id} could not be found."));
                 return;
             }
             
-            Text = _paloadRecord.Payload;
+            Text = _payloadRecord.Payload;
         }
         catch (Exception ex)
         {
@@ -99,7 +99,7 @@ public partial class WellKnownTextPageModel : ObservableObject, IQueryAttributab
         // Reuses the loaded record's ID, or 0 when nothing was loaded.
         var newRecord = new PayloadRecord
         {
-            ID = _paloadRecord?.ID ?? 0,
+            ID = _payloadRecord?.ID ?? 0,
             Type = "Text",
             Icon = "\ueCAF",
             Payload = Text
@@ -114,13 +114,13 @@ public partial class WellKnownTextPageModel : ObservableObject, IQueryAttributab
     private async Task Delete()
     {
         // With nothing stored there is nothing to delete, so the page only steps back.
-        if (_paloadRecord.IsNullOrNew())
+        if (_payloadRecord.IsNullOrNew())
         {
             await Shell.Current.GoToAsync("..");
             return;
         }
         
-        await _payloadRecordRepository.DeleteItemAsync(_paloadRecord);
+        await _payloadRecordRepository.DeleteItemAsync(_payloadRecord);
         await Shell.Current.GoToAsync("//write");
         await AppShell.DisplayToastAsync("Record deleted");
     }
