@@ -30,8 +30,7 @@ public partial class SettingsPageModel : ObservableObject
                 _pcscService = pcscService;
                 _errorHandler = errorHandler;
                 
-                var version = AppInfo.Current.VersionString;
-                AppVersion = "Version " + version;
+                AppVersion = "Version " + AppInfo.Current.VersionString;
         }
 
         [RelayCommand]

@@ -158,10 +158,9 @@ public partial class WritePageModel : ObservableObject
         {
             _cardService.EstablishCardContext();
 
-            var readerName = Preferences.Get("ReaderName", "");
             // This copy of the name is used only by OnReadersCountChanged and is refreshed only
             // here, so a reader chosen in settings takes effect on the next appearance.
-            _readerName = readerName;
+            _readerName = Preferences.Get("ReaderName", "");
 
             // Assigning the callback, rather than adding to it, means repeated appearances replace
             // the handler instead of stacking several.
@@ -462,8 +461,8 @@ public partial class WritePageModel : ObservableObject
             case NfcTagNotSupported:
                 CloseWritePopupAndOpenNotification(false, "NFC tag not supported");
                 break;
-            case NotEnoughUserMemory op:
-                CloseWritePopupAndOpenNotification(false, $"Insufficient user memory.\nMax. memory size available: {op.MemorySize} bytes");
+            case NotEnoughUserMemory notEnoughUserMemory:
+                CloseWritePopupAndOpenNotification(false, $"Insufficient user memory.\nMax. memory size available: {notEnoughUserMemory.MemorySize} bytes");
                 break;
             case WriteOperationInterrupted:
                 CloseWritePopupAndOpenNotification(false, "Write operation interrupted. Please retry");

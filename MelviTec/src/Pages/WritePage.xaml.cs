@@ -58,15 +58,13 @@ public partial class WritePage : ContentPage
         {
             // Every record, whatever its type, gets the same view layout, and the Border's binding
             // context is that record, so its labels bind to it.
-            View recordView = BuildLoadPhoneNumberRecordView(record);
-            
-            RecordsStackLayout.Children.Add(recordView);
+            RecordsStackLayout.Children.Add(BuildLoadRecordView(record));
         }
     }
     /// <summary>
     /// DataTemplate for records 
     /// </summary>
-    private View BuildLoadPhoneNumberRecordView(PayloadRecord record) =>
+    private View BuildLoadRecordView(PayloadRecord record) =>
 		new Border
 		{
             BindingContext = record,
