@@ -26,11 +26,11 @@ public sealed record Error : PiccResult;
 
 internal class Ultralight : IUltralight
 {
-    private readonly Pcsc.IPiccReader desfireReader;
+    private readonly Pcsc.IPiccReader piccReader;
 
-    public Ultralight(Pcsc.IPiccReader desfireReader)
+    public Ultralight(Pcsc.IPiccReader piccReader)
     {
-        this.desfireReader = desfireReader;
+        this.piccReader = piccReader;
     }
 
     public byte[] Read(byte address)
@@ -38,7 +38,7 @@ internal class Ultralight : IUltralight
         // Reads four bytes starting at the given page; any status other than 0x90 throws.
         var header = new Pcsc.CommandHeader(0xFF, 0xB0, 0x00, address, 0x04);
 
-        var response = desfireReader.Transmit(IsoCase.Case2Short, header);
+        var response = piccReader.Transmit(IsoCase.Case2Short, header);
 
         if (response.Sw1 != 0x90)
         {
@@ -51,11 +51,11 @@ internal class Ultralight : IUltralight
     public void Write(byte address, byte[] data)
     {
         // Writes one four-byte page at the given address.
-        var transceiveHeader = new Pcsc.CommandHeader(0xFF, 0xD6, 0x00, address, 0x04);
+        var commandHeader = new Pcsc.CommandHeader(0xFF, 0xD6, 0x00, address, 0x04);
 
-        var transceiveResponse = desfireReader.Transmit(IsoCase.Case3Short, transceiveHeader, data);
+        var response = piccReader.Transmit(IsoCase.Case3Short, commandHeader, data);
 
-        if (transceiveResponse.Sw1 != 0x90)
+        if (response.Sw1 != 0x90)
         {
             throw new Exception();
         }

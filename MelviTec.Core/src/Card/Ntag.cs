@@ -6,12 +6,12 @@ namespace MelviTec.Core.Card
 {
     internal class Ntag : INtag
     {
-        public Ntag(IPiccReader desfireReader)
+        public Ntag(IPiccReader piccReader)
         {
-            this.desfireReader = desfireReader;
+            this.piccReader = piccReader;
         }
 
-        private readonly IPiccReader desfireReader;
+        private readonly IPiccReader piccReader;
 
         /// <summary>
         /// Reads starting at the given page with Le 4; the returned data holds whatever the reader
@@ -20,7 +20,7 @@ namespace MelviTec.Core.Card
         public byte[] Read(byte address)
         {
             var commandHeader = new CommandHeader(0xFF, 0xB0, 0x00, address, 0x04);
-            var response = desfireReader.Transmit(IsoCase.Case2Short, commandHeader);
+            var response = piccReader.Transmit(IsoCase.Case2Short, commandHeader);
 
             if (response.Sw1 != 0x90) throw new Exception();
 
@@ -33,7 +33,7 @@ namespace MelviTec.Core.Card
         public void Write(byte address, byte[] data)
         {
             var commandHeader = new CommandHeader(0xFF, 0xD6, 0x00, address, 0x04);
-            var response = desfireReader.Transmit(IsoCase.Case3Short, commandHeader, data);
+            var response = piccReader.Transmit(IsoCase.Case3Short, commandHeader, data);
             if (response.Sw1 != 0x90) throw new Exception();
         }
     }

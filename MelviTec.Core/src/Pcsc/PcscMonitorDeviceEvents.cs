@@ -16,7 +16,7 @@ public sealed class PcscMonitorDeviceEvents : IPcscMonitorDeviceEvents
     {
         _subscription = DeviceMonitorFactory.Instance
             .CreateObservable(PCSC.SCardScope.System, null)
-            .Subscribe(_ => GetMonitorEvent(), OnError);
+            .Subscribe(_ => OnMonitorEvent(), OnError);
     }
 
     public void Stop()
@@ -24,7 +24,7 @@ public sealed class PcscMonitorDeviceEvents : IPcscMonitorDeviceEvents
         _subscription?.Dispose();
     }
 
-    private void GetMonitorEvent()
+    private void OnMonitorEvent()
     {
         DeviceStateChanged!.Invoke();
     }
@@ -38,6 +38,6 @@ public sealed class PcscMonitorDeviceEvents : IPcscMonitorDeviceEvents
         _subscription = DeviceMonitorFactory
             .Instance
             .CreateObservable(PCSC.SCardScope.System, null)
-            .Subscribe(_ => GetMonitorEvent(), OnError);
+            .Subscribe(_ => OnMonitorEvent(), OnError);
     }
 }

@@ -20,14 +20,14 @@ public sealed class PcscMonitorReaderEvents : IPcscMonitorReaderEvents
         _readerStateChanged = readerStateChanged;
 
         // Set before subscribing, so the initial events are not dropped by the guard in
-        // GetMonitorEvent.
+        // OnMonitorEvent.
         _isMonitoringStarted = true;
 
         _subscription?.Dispose();
 
         _subscription = MonitorFactory.Instance
             .CreateObservable(PCSC.SCardScope.System, readers, null)
-            .Subscribe(ev => GetMonitorEvent(ev), OnError);
+            .Subscribe(ev => OnMonitorEvent(ev), OnError);
     }
 
     public void Stop()
@@ -42,7 +42,7 @@ public sealed class PcscMonitorReaderEvents : IPcscMonitorReaderEvents
     /// async void: exceptions from the callback go to OnError like the monitor's own, and events
     /// can overlap if the callback awaits.
     /// </summary>
-    private async void GetMonitorEvent(MonitorEvent ev)
+    private async void OnMonitorEvent(MonitorEvent ev)
     {
         // Drops events still arriving after Stop.
         if (!_isMonitoringStarted) return;

@@ -64,7 +64,7 @@ namespace MelviTec.Core.Pcsc
 
             // Only case 1, short case 2 and short case 3 are sent; every other case throws
             // NotImplementedException.
-            var r = isoCase switch
+            return isoCase switch
             {
                 IsoCase.Case1 => TransmitCase1(commandHeader),
                 IsoCase.Case2Short => TransmitCase2(commandHeader),
@@ -75,7 +75,6 @@ namespace MelviTec.Core.Pcsc
                 IsoCase.Case2Extended => throw new NotImplementedException(),
                 _ => throw new NotImplementedException()
             };
-            return r;
         }
 
         public Tuple<byte, byte> GetProductTypeAndStorage()
@@ -148,14 +147,14 @@ namespace MelviTec.Core.Pcsc
                 }
                 // Offsets 0x10 and 0x14 of the 22-byte reply hold the product type and storage
                 // size.
-                var pt = response.Data[0x10];
-                var s = response.Data[0x14];
+                var productType = response.Data[0x10];
+                var storage = response.Data[0x14];
 
                 commandHeader = new CommandHeader(0xFF, 0xC2, 0x00, 0x00, 0x02);
                 response = Transmit(IsoCase.Case3Short, commandHeader, [0x82, 0x00]);
                 if (response.Sw1 != 0x90) throw new Exception();
 
-                return new(pt, s);
+                return new(productType, storage);
             }
             catch (Exception)
             {
